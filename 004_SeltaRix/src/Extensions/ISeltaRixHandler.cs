@@ -1,0 +1,9 @@
+using System.Net;
+
+namespace SeltaRix.Extensions
+{
+    public interface ISeltaRixHandler
+    {
+        void HandleRequest(HttpListenerContext context);
+    }
+}

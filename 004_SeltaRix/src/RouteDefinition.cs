@@ -1,0 +1,10 @@
+using SeltaRix.Extensions;
+
+namespace SeltaRix
+{
+    public class RouteDefinition
+    {
+        public string Route { get; set; }
+        public ISeltaRixHandler HandlerInstance { get; set; }
+    }
+}
