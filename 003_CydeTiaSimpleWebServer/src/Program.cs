@@ -26,6 +26,7 @@ namespace CydeTia.SimpleWebServer
 
         static void Main(string[] args)
         {
+            log4net.Config.XmlConfigurator.Configure();
             try
             {
                 var path = args.Length > 0 ? args[0] : @"g:\proj\CydeTia\CydeTia.Web\OfflineInspection\";
