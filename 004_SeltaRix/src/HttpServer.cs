@@ -239,7 +239,10 @@ namespace SeltaRix
                         {
                             filename = filename.Substring(0, n);
                             if (File.Exists(filename))
+                            {
                                 returnFile(ctx, filename, this._configInfo.useLogging);
+                                return;
+                            }
                         }
                         return404(ctx);
                     }
