@@ -15,7 +15,7 @@ namespace CyteLix
     {
         #region constructors
 
-        public ODataMirrorHandler(ZDYServerConfigInfo serverInfo)
+        public ODataMirrorHandler(TELLANOServerConfigInfo serverInfo)
             : base(serverInfo)
         {
         }
