@@ -1,7 +1,6 @@
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
-using System.Text;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -32,8 +31,8 @@ namespace Backend.Tests
             var request = (HttpWebRequest)WebRequest.Create(url);
             request.Method = method;
             if (body != null)
-                using (var stream = request.GetRequestStream())
-                    stream.Write(Encoding.UTF8.GetBytes(body), 0, Encoding.UTF8.GetByteCount(body));
+                using (var writer = new StreamWriter(request.GetRequestStream()))
+                    writer.Write(body);
             HttpWebResponse response;
             try
             {
