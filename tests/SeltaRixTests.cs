@@ -65,6 +65,9 @@ namespace Backend.Tests
                 Assert.Contains("<a href=\"/sub dir/a page.html\">a page.html</a>", Http.Send(url + "sub%20dir").Body);
 
                 Assert.Equal(404, Http.Send(url + "missing.txt").Status);
+
+                using (File.Open(Path.Combine(root, "sub dir", "a page.html"), FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+                    Assert.Equal(500, Http.Send(url + "sub%20dir/a%20page.html").Status);
             }
         }
 
@@ -82,6 +85,8 @@ namespace Backend.Tests
 
                 Assert.Equal(400, Http.Send(url + "SaveFile", "POST", "lost").Status);
                 Assert.Single(Directory.GetFileSystemEntries(root));
+
+                Assert.Equal(500, Http.Send(url + "SaveFile?FileName=notes", "POST", "onto a folder").Status);
             }
         }
 

@@ -191,15 +191,16 @@ namespace SeltaRix
                 return;
             }
 
+            HttpListenerContext ctx = null;
             try
             {
                 if (_configInfo.useLogging)
-                    log.Debug("Try to perform operation 'http.EndGetContext(ar);'");
-                var ctx = http.EndGetContext(ar);
-
-                if (_configInfo.useLogging)
                     log.Debug("Try to perform operation 'http.BeginGetContext(requestWait, null);'");
                 http.BeginGetContext(requestWait, null);
+
+                if (_configInfo.useLogging)
+                    log.Debug("Try to perform operation 'http.EndGetContext(ar);'");
+                ctx = http.EndGetContext(ar);
 
                 string rawRouteString = WebFeaturesHelper.tuneUrl(ctx.Request.RawUrl);
                 
@@ -257,6 +258,9 @@ namespace SeltaRix
                     log.Error(logString);
 
                 Console.WriteLine(logString);
+
+                if (ctx != null)
+                    return500(ctx);
             }
         }
 
@@ -318,6 +322,7 @@ namespace SeltaRix
             catch (Exception ex)
             {
                 log.Error(ex.Message + ((ex.InnerException != null && ex.InnerException.Message != null) ? ex.InnerException.Message : string.Empty));
+                return500(context);
             }
         }
 
@@ -325,6 +330,20 @@ namespace SeltaRix
         {
             context.Response.StatusCode = 404;
             context.Response.Close();
+        }
+
+        private static void return500(HttpListenerContext context)
+        {
+            try
+            {
+                context.Response.StatusCode = 500;
+                context.Response.Close();
+            }
+            catch (InvalidOperationException)
+            {
+                // The headers went out before the failure (or the response is closed): only the connection can be cut.
+                context.Response.Abort();
+            }
         }
     }
 }
