@@ -211,7 +211,7 @@ namespace SeltaRix
                 
                 foreach (var item in _routeHandlersList)
                 {
-                    if (rawRouteString.Contains(item.Route))
+                    if (rawRouteString.Split('?')[0] == item.Route)
                     {
                         isRouteHandlerMatch = true;
                         item.HandlerInstance.HandleRequest(ctx);
