@@ -29,6 +29,12 @@ namespace CyteLix
             // Parse query
             var fullRequested = context.Request.Url.ToString();
             var indexRoute = "Route=";
+            if (fullRequested.IndexOf(indexRoute) < 0)
+            {
+                context.Response.StatusCode = 400;
+                context.Response.Close();
+                return;
+            }
             var routeData = fullRequested.Substring(fullRequested.IndexOf(indexRoute) + indexRoute.Length,
                 fullRequested.Length - fullRequested.IndexOf(indexRoute) - indexRoute.Length);
 
@@ -56,7 +62,7 @@ namespace CyteLix
             foreach (var headerKey in context.Request.Headers.AllKeys)
             {
                 var prohibitedHeadersArr = prohibitedHeaders.Split(',');
-                if (!prohibitedHeadersArr.Contains(headerKey))
+                if (!prohibitedHeadersArr.Contains(headerKey, StringComparer.OrdinalIgnoreCase))
                     request.Headers.Add(headerKey, context.Request.Headers[headerKey]);
             }
 
@@ -78,7 +84,7 @@ namespace CyteLix
                 foreach (var headerKey in response.Headers.AllKeys)
                 {
                     var prohibitedHeadersArr = prohibitedHeaders.Split(',');
-                    if (!prohibitedHeadersArr.Contains(headerKey))
+                    if (!prohibitedHeadersArr.Contains(headerKey, StringComparer.OrdinalIgnoreCase))
                         context.Response.Headers.Add(headerKey, response.Headers[headerKey]);
                 }
 
@@ -91,6 +97,7 @@ namespace CyteLix
                 }
 
                 var responseBytes = requestResponseStream.ReadFully();
+                response.Close();
                 context.Response.ContentLength64 = responseBytes.Length;
                 context.Response.OutputStream.Write(responseBytes, 0, responseBytes.Length);
                 context.Response.OutputStream.Close();
