@@ -81,7 +81,7 @@ namespace Backend.Tests
 
             var holder = new TcpListener(IPAddress.Loopback, 18090);
             holder.Start();
-            new StartableService().StartService();
+            Assert.ThrowsAny<Exception>(() => new StartableService().StartService());
             holder.Stop();
             Assert.Contains("Port 18090 is in use", ReadEventLog(eventLogFolder));
             Assert.Throws<WebException>(() => Http.Send(url));

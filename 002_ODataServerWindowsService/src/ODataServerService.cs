@@ -74,10 +74,10 @@ namespace ODataServer.WindowsService
             }
             catch (Exception ex)
             {
-                // The exception is logged and not rethrown, so OnStart returns normally and the
-                // service manager reports the service as running even when the port check or
-                // listener setup failed.
+                // The exception is logged and rethrown, so the service manager reports that the
+                // service failed to start when the port check or listener setup failed.
                 HandleException(ex);
+                throw;
             }
 
         }
