@@ -93,12 +93,17 @@ namespace ODataServer.WindowsService
         {
             try
             {
-                HttpListenerContext context = listener.EndGetContext(o);
                 // resubscribe for new request
                 listener.BeginGetContext(OnGetContext, null);
+                HttpListenerContext context = listener.EndGetContext(o);
                 // Requests whose URL contains "/sitemap" anywhere, including in the query string,
-                // get no call to the handler and no response from this method.
-                if (context.Request.Url.ToString().Contains("/sitemap")) return;
+                // get no call to the handler: they are answered 404.
+                if (context.Request.Url.ToString().Contains("/sitemap"))
+                {
+                    context.Response.StatusCode = 404;
+                    context.Response.Close();
+                    return;
+                }
 
                 this._handler.HandleODataRequest(new HttpListenerContextWrapper(context));
             }
