@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Net.NetworkInformation;
 using SeltaRix;
 
@@ -10,9 +11,8 @@ namespace CydeTia.SimpleWebServer
         {
             bool isAvailable = true;
 
-            // Only active TCP connections are scanned, not listeners, so a port held by an idle
-            // listening socket still counts as free; a false result means some connection has this
-            // as its local port.
+            // Active TCP connections and listeners are scanned; a false result means some
+            // connection or listening socket has this as its local port.
             foreach (TcpConnectionInformation tcpi in IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpConnections())
             {
                 if (tcpi.LocalEndPoint.Port == port)
@@ -21,6 +21,8 @@ namespace CydeTia.SimpleWebServer
                     break;
                 }
             }
+            if (IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpListeners().Any(endPoint => endPoint.Port == port))
+                isAvailable = false;
             return isAvailable;
         }
 
