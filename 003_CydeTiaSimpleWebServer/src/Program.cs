@@ -7,7 +7,7 @@ namespace CydeTia.SimpleWebServer
 {
     class Program
     {
-        private static bool CkeckPortAvailability(int port)
+        private static bool CheckPortAvailability(int port)
         {
             bool isAvailable = true;
 
@@ -36,13 +36,13 @@ namespace CydeTia.SimpleWebServer
                 // instead of crashing.
                 var port = args.Length > 1 ? int.Parse(args[1]) : 8889;
 
-                if(CkeckPortAvailability(port))
+                if(CheckPortAvailability(port))
                 {
                     // Convert.ToBoolean accepts only "true" or "false" in any case; anything else
                     // throws.
-                    var mail = args.Length > 2 ? Convert.ToBoolean(args[2]) : false;
+                    var useLogging = args.Length > 2 ? Convert.ToBoolean(args[2]) : false;
                     Console.WriteLine(string.Format("Запускаю файл вэб сервер для пути {0} на порту {1}", path, port));
-                    var httpServer = new HttpServer(path, port, mail);
+                    var httpServer = new HttpServer(path, port, useLogging);
                     Console.WriteLine(string.Format("Сервер запущен успешно."));
                     Console.WriteLine(string.Format("{0}Для завершения работы нажмите любую клавишу", Environment.NewLine));
                 }
