@@ -31,8 +31,7 @@ namespace SeltaRix
 
         private void RegisterStandardServerExtensions(IList<ISeltaRixHandler> serverHandlersList)
         {
-            PerformSaveFileHandler h2=new PerformSaveFileHandler(_configInfo);
-            serverHandlersList.Add(h2);
+            serverHandlersList.Add(new PerformSaveFileHandler(_configInfo));
         }
 
         private void InitRouteHandlers(string configFileName, bool useLogging = true)
@@ -159,9 +158,7 @@ namespace SeltaRix
 
             http = new HttpListener();
 
-            string ligthPrefix = string.Format("http://localhost:{0}/", port);
-
-            http.Prefixes.Add(ligthPrefix);
+            http.Prefixes.Add(string.Format("http://localhost:{0}/", port));
 
             http.Start();
             http.BeginGetContext(requestWait, null);
