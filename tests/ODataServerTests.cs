@@ -39,7 +39,7 @@ namespace Backend.Tests
                 listener.BeginGetContext(OnContext, null);
                 handler.HandleODataRequest(new HttpListenerContextWrapper(context));
             }
-            listener = ServerFactory.GetConfiguredLIstener(url, OnContext);
+            listener = ServerFactory.GetConfiguredListener(url, OnContext);
             url += "odata/";
 
             try

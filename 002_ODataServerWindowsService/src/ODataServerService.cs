@@ -67,7 +67,7 @@ namespace ODataServer.WindowsService
                 string urlPrefix = string.Format("/{0}/", odataSection.CommonSettings.RootServiceHost, odataSection.CommonSettings.Port);
                 _handler = factory.GetODataHTTPRequestHandler(urlPrefix);
 
-                listener = ServerFactory.GetConfiguredLIstener(url, OnGetContext);
+                listener = ServerFactory.GetConfiguredListener(url, OnGetContext);
 
                 string message = string.Format("Strating for root url: {1}{0}Listening for prefixes: {2}", Environment.NewLine, "http://localhost/", String.Format("http://+:{0}/", odataSection.CommonSettings.Port));
                 eventLog1.WriteEntry(message, EventLogEntryType.Information);

@@ -8,7 +8,7 @@ namespace ODataServer.SystemNet
         /// <summary>
         /// Starts a listener on the prefix that already waits for a request with the callback.
         /// </summary>
-        public static HttpListener GetConfiguredLIstener(string url, AsyncCallback callback)
+        public static HttpListener GetConfiguredListener(string url, AsyncCallback callback)
         {
             var listener = new HttpListener();
             listener.Prefixes.Add(url);
