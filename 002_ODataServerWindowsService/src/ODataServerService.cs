@@ -115,10 +115,7 @@ namespace ODataServer.WindowsService
 
         private void HandleException(Exception ex)
         {
-            string detail = string.Empty;
-            // The detail string is empty, so the entry holds only the exception message followed
-            // by a line break.
-            string message = string.Format("ODataServer Exception: {0}{1}", ex.Message, Environment.NewLine + detail);
+            string message = string.Format("ODataServer Exception: {0}{1}", ex.Message, Environment.NewLine);
             eventLog1.WriteEntry(message, EventLogEntryType.Error);
         }
 
