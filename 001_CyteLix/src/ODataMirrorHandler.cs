@@ -28,15 +28,15 @@ namespace CyteLix
         {
             // Parse query
             var fullRequested = context.Request.Url.ToString();
-            var indexRoute = "Route=";
-            if (fullRequested.IndexOf(indexRoute) < 0)
+            var routeParameter = "Route=";
+            if (fullRequested.IndexOf(routeParameter) < 0)
             {
                 context.Response.StatusCode = 400;
                 context.Response.Close();
                 return;
             }
-            var routeData = fullRequested.Substring(fullRequested.IndexOf(indexRoute) + indexRoute.Length,
-                fullRequested.Length - fullRequested.IndexOf(indexRoute) - indexRoute.Length);
+            var routeData = fullRequested.Substring(fullRequested.IndexOf(routeParameter) + routeParameter.Length,
+                fullRequested.Length - fullRequested.IndexOf(routeParameter) - routeParameter.Length);
 
             var request = (HttpWebRequest) WebRequest.Create(routeData);
             request.Method = context.Request.HttpMethod;
@@ -92,8 +92,7 @@ namespace CyteLix
 
                 if (!string.IsNullOrEmpty(response.CharacterSet))
                 {
-                    var responseEncoding = Encoding.GetEncoding(response.CharacterSet);
-                    context.Response.ContentEncoding = responseEncoding;
+                    context.Response.ContentEncoding = Encoding.GetEncoding(response.CharacterSet);
                 }
 
                 var responseBytes = requestResponseStream.ReadFully();
@@ -126,8 +125,7 @@ namespace CyteLix
                     Message = errorText
                 };
 
-                var js = new JavaScriptSerializer();
-                var responseString = js.Serialize(jsonResponse);
+                var responseString = new JavaScriptSerializer().Serialize(jsonResponse);
 
                 using (var writer = new StreamWriter(context.Response.OutputStream))
                 {
